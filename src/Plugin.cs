@@ -54,9 +54,9 @@ public class Plugin : BaseUnityPlugin
         }
         try
         {
-            // PatchAll(Type) applies the target returned by the class's own TargetMethod. The
+            // The class processor applies the target returned by the class's own TargetMethod. The
             // target passed in here is only used for the null check and the log text.
-            harmony.PatchAll(patchClass);
+            harmony.CreateClassProcessor(patchClass).Patch();
             Logger.LogInfo("Patched " + target.DeclaringType.FullName + "." + target.Name);
             return 1;
         }
