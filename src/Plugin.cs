@@ -103,7 +103,7 @@ internal static class CppCompatPatch
     {
         // A constructor call that already passes true is left alone, so the log line only appears
         // when the value was actually changed.
-        if (cppCompatibilityMode) { return; }  // already on, nothing to do
+        if (cppCompatibilityMode) return;
         cppCompatibilityMode = true;
         Plugin.Log.LogInfo(
             "Forced cppCompatibilityMode=true: voice frames will use Unreliable instead of " +
