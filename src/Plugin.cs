@@ -164,11 +164,9 @@ internal static class Transport2Patch
         int count  = (int)_fCount.GetValue(__result);
         int offset = (int)_fOffset.GetValue(__result);
         // Any slice whose bounds don't fit its buffer is left untouched and sent as it was, rather
-        // than throwing inside the send path. Example: offset 10, count 20 needs a buffer of at
-        // least 30 bytes.
+        // than throwing inside the send path.
         if (count <= 0 || offset < 0 || offset + count > buf.Length) return;
 
-        // Copy out before releasing the slice.
         byte[] copy = new byte[count];
         // The copy must happen before Release, since releasing may hand the underlying buffer back
         // to a pool where it can be overwritten.
@@ -224,8 +222,7 @@ internal static class RaiseEventProbe
                 return;
 
             if (__result) Diag.RaiseOk++; else Diag.RaiseFail++;
-            // The log fires on every 250th counted send, so both counters together must reach a
-            // multiple of 250. Example: 249 ok plus 1 fail logs; 250 ok plus 1 fail does not.
+            // The log fires on every 250th counted send, accepted and refused together.
             if ((Diag.RaiseOk + Diag.RaiseFail) % 250 != 0) return;
 
             if (!_init)
